@@ -1,0 +1,50 @@
+using CSCore;
+using CSCore.CoreAudioAPI;
+using CSCore.Codecs.WAV;
+using CSCore.SoundOut;
+
+namespace PelneRia
+{
+    /// <summary>
+    /// Plays the WAV file at filename on the device whose friendly name contains _input. Any
+    /// exception, such as a missing file or failed initialization, is swallowed, so the caller gets
+    /// no sign of failure.
+    /// </summary>
+    class PlayIN
+    {
+        public string filename = "";
+        public string _input = "";
+
+        internal void Start()
+        {
+            try
+            {
+                using (WasapiOut soundOut = new WasapiOut())
+                {
+                    MMDeviceEnumerator MainDeviceEnumerator72 = new MMDeviceEnumerator();
+                    MMDeviceCollection mmdevices = MainDeviceEnumerator72.EnumAudioEndpoints(DataFlow.Capture, DeviceState.Active);
+
+                    foreach (MMDevice mmdevice in mmdevices)
+                    {
+                        // The last matching device wins. An empty _input matches every name, and
+                        // if nothing matches, the default device stays in use.
+                        if (mmdevice.FriendlyName.Contains(_input) && mmdevice.DeviceState == DeviceState.Active)
+                        {
+                            soundOut.Device = mmdevice;
+                        }
+                    }
+
+                    //create a source, in this case a wavefile
+                    IWaveSource soundSource = new WaveFileReader(filename);
+
+                    //open the source
+                    soundOut.Initialize(soundSource);
+
+                    //play the audio
+                    soundOut.Play();
+                }
+            }
+            catch { }
+        }
+    }
+}
