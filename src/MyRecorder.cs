@@ -4,7 +4,6 @@ using CSCore.Codecs;
 using CSCore.CoreAudioAPI;
 using CSCore.SoundIn;
 using CSCore.SoundOut;
-using CSCore.Streams;
 using System.IO;
 using System.Linq;
 using Microsoft.ProjectOxford.SpeechRecognition;
@@ -375,6 +374,7 @@ namespace PelneRia
                         }
 
                     }
+                    _recTextOUTDone = true;
                 }
                 catch (Exception ex)
                 {
@@ -395,9 +395,8 @@ namespace PelneRia
 
             }
             Thread.Sleep(1000);
-            // Every exit path above sets the flag or leaves it true after the last chunk. If no
-            // chunk files were found and no error occurred, the flag keeps whatever value it had
-            // before, and this loop has no timeout.
+            // Every exit path above sets the flag, also when no chunk files were found or the last
+            // send threw, so this loop, which has no timeout, ends at once.
             while (_recTextOUTDone == false)
             {
                 Console.WriteLine("Waiting for STT To Finish " + DateTime.Now.ToString());

@@ -42,6 +42,10 @@ namespace PelneRia
 
                     //play the audio
                     soundOut.Play();
+
+                    // Disposing soundOut stops the playback, so wait here until it has ended.
+                    while (soundOut.PlaybackState == PlaybackState.Playing)
+                        System.Threading.Thread.Sleep(100);
                 }
             }
             catch { }

@@ -4,7 +4,6 @@ namespace PelneRia
     using System;
     using CSCore.Codecs.WAV;
     using CSCore;
-    using CSCore.Streams.Effects;
     using CSCore.Codecs;
     using System.Speech.Recognition;
     using System.Net.Sockets;
