@@ -232,7 +232,6 @@ namespace CSCore.SoundOut
         {
             _stop.Set();
             _thread?.Join();
-            PlaybackState = PlaybackState.Stopped;
         }
     }
 }

@@ -147,7 +147,7 @@ namespace Microsoft.ProjectOxford.SpeechRecognition
                 if (Run("sox", "-t wav \"" + input + "\" -r 16000 -c 1 -b 16 \"" + wav + "\"", out output)
                     && Run("pocketsphinx_continuous", "-infile \"" + wav + "\" -logfn /dev/null -time yes", out output))
                 {
-                    Respond(output);
+                    RespondToUtterances(output);
                 }
             }
             finally
@@ -188,7 +188,7 @@ namespace Microsoft.ProjectOxford.SpeechRecognition
         /// lines "word start end probability" from &lt;s&gt; on, up to &lt;/s&gt;, the next utterance's text
         /// or the end.
         /// </summary>
-        private void Respond(string output)
+        private void RespondToUtterances(string output)
         {
             List<string> words = null;
             List<double> probabilities = new List<double>();
