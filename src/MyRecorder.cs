@@ -130,6 +130,7 @@ namespace PelneRia
                 Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                 rr.Start();
                 rr.WaitForExit();
+                rr.Dispose();
             }
             catch (Exception ex)
             {
@@ -146,6 +147,7 @@ namespace PelneRia
                 Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                 rr.Start();
                 rr.WaitForExit();
+                rr.Dispose();
             }
             catch (Exception ex)
             {
@@ -166,6 +168,7 @@ namespace PelneRia
                 Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                 rr.Start();
                 rr.WaitForExit();
+                rr.Dispose();
             }
             catch (Exception ex)
             {
@@ -210,6 +213,7 @@ namespace PelneRia
                         Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                         rr.Start();
                         rr.WaitForExit();
+                        rr.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -220,8 +224,8 @@ namespace PelneRia
                     Console.WriteLine("Beginning Speech Recognition");
                     Thread.Sleep(1000);
                     STTCall(OUTWAVTTS.Replace("\"", ""));
-                    // _recTextOUT is never cleared here, so repeated calls on the same instance
-                    // carry text from earlier runs into this file.
+                    // STTCall clears _recTextOUT first, so only this recording's text is saved,
+                    // also on a repeated call on the same instance.
                     if (string.IsNullOrEmpty(_recTextOUT) == false)
                     {
                         Console.WriteLine("Saving Dictation");
@@ -256,6 +260,7 @@ namespace PelneRia
         }
         public void STTCall(string outWAV)
         {
+            _recTextOUT = "";
 
             try
             {
@@ -281,6 +286,7 @@ namespace PelneRia
                         Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                         rr.Start();
                         rr.WaitForExit();
+                        rr.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -312,6 +318,7 @@ namespace PelneRia
                             Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                             rr.Start();
                             rr.WaitForExit();
+                            rr.Dispose();
                         }
                         catch (Exception ex)
                         {
@@ -367,6 +374,7 @@ namespace PelneRia
                         }
                         catch (Exception ex)
                         {
+                            try { _dataClientOUT.Dispose(); } catch { }
                             Console.WriteLine(ex.Message);
                             StackTrace t = new StackTrace(ex, true);
                             Globals.report_error("STTCall: An Error was trapped in Bridge Call Recorder.\r\n" + t.GetFrame(0).GetMethod().Name + "\r\n" + ex.Message.ToString() + "Line: " + t.GetFrame(0).GetFileLineNumber() + "Column: " + t.GetFrame(0).GetFileColumnNumber());
@@ -446,6 +454,7 @@ namespace PelneRia
                 Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                 rr.Start();
                 rr.WaitForExit();
+                rr.Dispose();
             }
             catch (Exception ex)
             {
@@ -463,6 +472,7 @@ namespace PelneRia
                 Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                 rr.Start();
                 rr.WaitForExit();
+                rr.Dispose();
             }
             catch (Exception ex)
             {
@@ -481,6 +491,7 @@ namespace PelneRia
                 Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                 rr.Start();
                 rr.WaitForExit();
+                rr.Dispose();
             }
             catch (Exception ex)
             {
@@ -517,6 +528,7 @@ namespace PelneRia
                         Console.WriteLine(rr.StartInfo.FileName + " " + rr.StartInfo.Arguments);
                         rr.Start();
                         rr.WaitForExit();
+                        rr.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -812,9 +824,8 @@ namespace PelneRia
                 }
                 else
                 {
-                    // Appends the string form of the Results array itself, not the text of each
-                    // phrase.
-                    _recTextIN = _recTextIN + e.PhraseResponse.Results.ToString() + " ";
+                    // Appends the text of each phrase.
+                    _recTextIN = _recTextIN + string.Join(" ", e.PhraseResponse.Results.Select(r => r.DisplayText)) + " ";
                 }
             }
             catch (Exception ex)
@@ -874,9 +885,7 @@ namespace PelneRia
         {
             try
             {
-                // Partial IN results are added on top of the finals, so the same words can appear
-                // more than once in _recTextIN.
-                _recTextIN += e.PartialResult.ToString();
+                // Partial IN results are logged only, so just final phrases reach _recTextIN.
                 Console.WriteLine(e.PartialResult);
             }
             catch (Exception ex)

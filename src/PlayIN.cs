@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using CSCore;
 using CSCore.CoreAudioAPI;
 using CSCore.Codecs.WAV;
@@ -6,9 +8,9 @@ using CSCore.SoundOut;
 namespace PelneRia
 {
     /// <summary>
-    /// Plays the WAV file at filename on the device whose friendly name contains _input. Any
-    /// exception, such as a missing file or failed initialization, is swallowed, so the caller gets
-    /// no sign of failure.
+    /// Plays the WAV file at filename on the render device whose friendly name contains _input. Any
+    /// exception, such as a missing file or failed initialization, is reported through
+    /// Globals.report_error.
     /// </summary>
     class PlayIN
     {
@@ -22,7 +24,7 @@ namespace PelneRia
                 using (WasapiOut soundOut = new WasapiOut())
                 {
                     MMDeviceEnumerator MainDeviceEnumerator72 = new MMDeviceEnumerator();
-                    MMDeviceCollection mmdevices = MainDeviceEnumerator72.EnumAudioEndpoints(DataFlow.Capture, DeviceState.Active);
+                    MMDeviceCollection mmdevices = MainDeviceEnumerator72.EnumAudioEndpoints(DataFlow.Render, DeviceState.Active);
 
                     foreach (MMDevice mmdevice in mmdevices)
                     {
@@ -33,6 +35,8 @@ namespace PelneRia
                             soundOut.Device = mmdevice;
                         }
                     }
+                    mmdevices.Dispose();
+                    MainDeviceEnumerator72.Dispose();
 
                     //create a source, in this case a wavefile
                     IWaveSource soundSource = new WaveFileReader(filename);
@@ -46,9 +50,14 @@ namespace PelneRia
                     // Disposing soundOut stops the playback, so wait here until it has ended.
                     while (soundOut.PlaybackState == PlaybackState.Playing)
                         System.Threading.Thread.Sleep(100);
+                    soundSource.Dispose();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                StackTrace t = new StackTrace(ex, true);
+                Globals.report_error("PlayIN: An Error was trapped in Bridge Call Recorder.\r\n" + t.GetFrame(0).GetMethod().Name + "\r\n" + ex.Message.ToString() + "Line: " + t.GetFrame(0).GetFileLineNumber() + "Column: " + t.GetFrame(0).GetFileColumnNumber());
+            }
         }
     }
 }

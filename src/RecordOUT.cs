@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using CSCore;
 using CSCore.CoreAudioAPI;
 using CSCore.Codecs.WAV;
@@ -33,6 +35,8 @@ namespace PelneRia
                             soundIn.Device = mmdevice;
                         }
                     }
+                    mmdevices.Dispose();
+                    MainDeviceEnumerator72.Dispose();
 
                     //initialize the soundIn instance
                     soundIn.Initialize();
@@ -67,7 +71,11 @@ namespace PelneRia
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                StackTrace t = new StackTrace(ex, true);
+                Globals.report_error("RecordOUT: An Error was trapped in Bridge Call Recorder.\r\n" + t.GetFrame(0).GetMethod().Name + "\r\n" + ex.Message.ToString() + "Line: " + t.GetFrame(0).GetFileLineNumber() + "Column: " + t.GetFrame(0).GetFileColumnNumber());
+            }
         }
     }
 }

@@ -86,28 +86,60 @@ namespace BridgeCallRecorder.Tests
         }
 
         [Fact]
-        public async Task PlayWritesTheWavIntoTheDevice()
+        public async Task RecordReportsDevicesThatFail()
         {
-            Speak("capture/Mic.wav", "one");
+            StringWriter output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                MyRecorder recorder = Recorder();
+                recorder._sttPost = false;
+                recorder.filename = "nodevices";
+                Task recording = Task.Run(() => recorder.RecordCall());
+                await Task.Delay(1000);
+                recorder._done = true;
+                await recording;
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Contains("RecordIN: An Error was trapped", output.ToString());
+            Assert.Contains("RecordOUT: An Error was trapped", output.ToString());
+        }
+
+        [Fact]
+        public async Task PlayWritesTheWavIntoTheRenderDevice()
+        {
+            // A virtual cable: its render side is heard on its capture side.
+            Speak("capture/CABLE Output.wav", "one");
+            Speak("render/CABLE Input.wav", "one");
             string played = Speak("hello.wav", "hello there, can you hear me");
             MyRecorder recorder = Recorder();
             recorder.filename = played;
-            recorder._input = "Mic";
+            recorder._input = "CABLE";
             recorder.PlaySound();
             await Task.Delay(TimeSpan.FromSeconds(Seconds(played) + 2));
 
             // The device takes the audio in pieces of 100 ms.
-            Assert.InRange(Seconds(Path.Combine(_folder, "capture/Mic.wav")), Seconds(played) - 0.1, Seconds(played) + 0.1);
+            Assert.InRange(Seconds(Path.Combine(_folder, "render/CABLE Input.wav")), Seconds(played) - 0.1, Seconds(played) + 0.1);
         }
 
         [Fact]
         public void TtsTranscribesTheMp3()
         {
             Run("sox", "\"" + Speak("talk.wav", "please call me back tomorrow about the invoice") + "\" \"" + Path.Combine(_folder, "talk.mp3") + "\"");
-            Recorder().ProcessTTS(Path.Combine(_folder, "talk"));
+            MyRecorder recorder = Recorder();
+            recorder.ProcessTTS(Path.Combine(_folder, "talk"));
 
             Assert.NotEmpty(File.ReadAllText(Path.Combine(_folder, "talkTTS.txt")).Trim());
             Assert.Empty(Directory.GetFiles(_folder, "talk_*"));
+
+            // A second recording on the same instance gets none of the first one's text.
+            recorder.ProcessTTS(Path.Combine(_folder, "missing"));
+            AssertGone("missing", "TTS.txt");
         }
 
         [Fact]

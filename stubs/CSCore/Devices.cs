@@ -1,6 +1,7 @@
 // Stand-in for CSCore and the Windows audio devices. The folder named by AUDIO_DEVICES holds
 // capture/*.wav (microphones) and render/*.wav (speakers), one active device a file: a capture
-// delivers a device file's samples paced at real time, and playing writes into the device file.
+// delivers a device file's samples paced at real time, and playing to a render
+// device writes into its file.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -50,21 +51,26 @@ namespace CSCore.CoreAudioAPI
 
     public class MMDevice
     {
-        internal MMDevice(string fileName)
+        internal MMDevice(string fileName, DataFlow dataFlow)
         {
             FileName = fileName;
+            DataFlow = dataFlow;
         }
 
         internal string FileName { get; }
+        internal DataFlow DataFlow { get; }
         public string FriendlyName => Path.GetFileNameWithoutExtension(FileName);
         public DeviceState DeviceState => DeviceState.Active;
     }
 
-    public class MMDeviceCollection : List<MMDevice>
+    public class MMDeviceCollection : List<MMDevice>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
-    public class MMDeviceEnumerator
+    public class MMDeviceEnumerator : IDisposable
     {
         public MMDeviceCollection EnumAudioEndpoints(DataFlow dataFlow, DeviceState stateMask)
         {
@@ -72,7 +78,7 @@ namespace CSCore.CoreAudioAPI
             string root = Environment.GetEnvironmentVariable("AUDIO_DEVICES");
             string folder = string.IsNullOrEmpty(root) ? "" : Path.Combine(root, dataFlow == DataFlow.Capture ? "capture" : "render");
             if (folder != "" && Directory.Exists(folder))
-                devices.AddRange(Directory.GetFiles(folder, "*.wav").OrderBy(f => f, StringComparer.Ordinal).Select(f => new MMDevice(f)));
+                devices.AddRange(Directory.GetFiles(folder, "*.wav").OrderBy(f => f, StringComparer.Ordinal).Select(f => new MMDevice(f, dataFlow)));
             return devices;
         }
 
@@ -82,6 +88,10 @@ namespace CSCore.CoreAudioAPI
             if (device == null)
                 throw new InvalidOperationException("No " + dataFlow + " audio device.");
             return device;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
@@ -198,6 +208,8 @@ namespace CSCore.SoundOut
         {
             if (Device == null)
                 Device = MMDeviceEnumerator.First(DataFlow.Render);
+            if (Device.DataFlow != DataFlow.Render)
+                throw new InvalidOperationException(Device.FriendlyName + " is no render device.");
             _source = source;
         }
 
