@@ -23,8 +23,8 @@ namespace PelneRia
             {
                 using (WasapiOut soundOut = new WasapiOut())
                 {
-                    MMDeviceEnumerator MainDeviceEnumerator72 = new MMDeviceEnumerator();
-                    MMDeviceCollection mmdevices = MainDeviceEnumerator72.EnumAudioEndpoints(DataFlow.Render, DeviceState.Active);
+                    MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator();
+                    MMDeviceCollection mmdevices = deviceEnumerator.EnumAudioEndpoints(DataFlow.Render, DeviceState.Active);
 
                     foreach (MMDevice mmdevice in mmdevices)
                     {
@@ -36,7 +36,7 @@ namespace PelneRia
                         }
                     }
                     mmdevices.Dispose();
-                    MainDeviceEnumerator72.Dispose();
+                    deviceEnumerator.Dispose();
 
                     //create a source, in this case a wavefile
                     IWaveSource soundSource = new WaveFileReader(filename);

@@ -23,8 +23,8 @@ namespace PelneRia
             {
                 using (WasapiCapture soundIn = new WasapiCapture())
                 {
-                    MMDeviceEnumerator MainDeviceEnumerator72 = new MMDeviceEnumerator();
-                    MMDeviceCollection mmdevices = MainDeviceEnumerator72.EnumAudioEndpoints(DataFlow.Capture, DeviceState.Active);
+                    MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator();
+                    MMDeviceCollection mmdevices = deviceEnumerator.EnumAudioEndpoints(DataFlow.Capture, DeviceState.Active);
 
                     foreach (MMDevice mmdevice in mmdevices)
                     {
@@ -36,7 +36,7 @@ namespace PelneRia
                         }
                     }
                     mmdevices.Dispose();
-                    MainDeviceEnumerator72.Dispose();
+                    deviceEnumerator.Dispose();
 
                     //initialize the soundIn instance
                     soundIn.Initialize();

@@ -23,10 +23,10 @@ namespace PelneRia
             {
                 using (WasapiCapture soundIn = new WasapiLoopbackCapture())
                 {
-                    MMDeviceEnumerator MainDeviceEnumerator72 = new MMDeviceEnumerator();
+                    MMDeviceEnumerator deviceEnumerator = new MMDeviceEnumerator();
                     // Loopback capture works on render endpoints, so output devices are listed
                     // here, not microphones.
-                    MMDeviceCollection mmdevices = MainDeviceEnumerator72.EnumAudioEndpoints(DataFlow.Render, DeviceState.Active);
+                    MMDeviceCollection mmdevices = deviceEnumerator.EnumAudioEndpoints(DataFlow.Render, DeviceState.Active);
 
                     foreach (MMDevice mmdevice in mmdevices)
                     {
@@ -36,7 +36,7 @@ namespace PelneRia
                         }
                     }
                     mmdevices.Dispose();
-                    MainDeviceEnumerator72.Dispose();
+                    deviceEnumerator.Dispose();
 
                     //initialize the soundIn instance
                     soundIn.Initialize();
