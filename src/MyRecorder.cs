@@ -576,8 +576,6 @@ namespace PelneRia
         /// </summary>
         public void ProcessTTS(string filename)
         {
-            // OUTMP3 is built but never read. STTCall derives the mp3 path from OUTWAVTTS.
-            string OUTMP3 = "\"" + filename + ".mp3\"";
             string OUTWAVTTS = "\"" + filename + "TTS.wav\"";
             try
             {

@@ -28,7 +28,6 @@ namespace PelneRia
 
                         string eventSource = "Bridge Call Recorder";
                         string eventLog = "Application";
-                        string displayMessage = msg;
 
                         // Creating an event source usually needs administrator rights; if it
                         // fails, the catch hides it and the message is not written to the event
@@ -37,7 +36,7 @@ namespace PelneRia
                         {
                             EventLog.CreateEventSource(eventSource, eventLog);
                         }
-                        EventLog.WriteEntry(eventSource, displayMessage, EventLogEntryType.Warning, 8675);
+                        EventLog.WriteEntry(eventSource, msg, EventLogEntryType.Warning, 8675);
                     }
 
             }
@@ -59,13 +58,12 @@ namespace PelneRia
                         Console.WriteLine(msg);
                         string eventSource = "Bridge Call Recorder";
                         string eventLog = "Application";
-                        string displayMessage = msg;
 
                         if (!EventLog.SourceExists(eventSource))
                         {
                             EventLog.CreateEventSource(eventSource, eventLog);
                         }
-                        EventLog.WriteEntry(eventSource, displayMessage, EventLogEntryType.Information, 8675);
+                        EventLog.WriteEntry(eventSource, msg, EventLogEntryType.Information, 8675);
                     }
 
             }
